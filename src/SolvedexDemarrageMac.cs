@@ -261,7 +261,7 @@ namespace SOLVEDEX.MiseAJour
             {
                 return;
             }
-            SolvedexCoquilleMac.EcrireAtomiquement(mac.DansLeTravail("resultat.json"), octets);
+            SolvedexEcritureSure.Ecrire(mac.DansLeTravail("resultat.json"), octets);
         }
     }
 }

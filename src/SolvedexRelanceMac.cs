@@ -36,7 +36,7 @@ namespace SOLVEDEX.MiseAJour
             }
             string chemin = Path.Combine(travail, "relance.sh");
             // UTF-8 without BOM, because a BOM before "#!" would break the shebang line.
-            if (!SolvedexCoquilleMac.EcrireAtomiquement(chemin, new UTF8Encoding(false).GetBytes(Script)))
+            if (!SolvedexEcritureSure.Ecrire(chemin, new UTF8Encoding(false).GetBytes(Script)))
             {
                 return null;
             }

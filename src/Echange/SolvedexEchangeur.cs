@@ -245,7 +245,7 @@ namespace SOLVEDEX.MiseAJour.Echange
                     return "plan-illisible";
 
                 // The plan is read with a cap of 65536 bytes.
-                if (!SolvedexPlanDEchange.TryLire(SolvedexManifesteInstalle.LireBorne(attendu, 65536), out SolvedexPlanDEchange lu,
+                if (!SolvedexPlanDEchange.TryLire(SolvedexFichierBorne.Lire(attendu, 65536), out SolvedexPlanDEchange lu,
                                              out string motif))
                     return motif ?? "plan-illisible";
                 // Le manifeste attendu est celui de cette coquille : un plan qui vise autre chose n'a
@@ -592,8 +592,8 @@ namespace SOLVEDEX.MiseAJour.Echange
                 if (!SansPointDAnalyse(dossierPrepare) || !SansPointDAnalyse(dossierSignature))
                     return Echouer("point-d-analyse-refuse", 9);
                 // The manifest is capped at 1048576 bytes and the signature at 4096 bytes.
-                byte[] octetsManifeste = SolvedexManifesteInstalle.LireBorne(Complet(dossierPrepare), 1048576);
-                byte[] signature = SolvedexManifesteInstalle.LireBorne(Complet(dossierSignature), 4096);
+                byte[] octetsManifeste = SolvedexFichierBorne.Lire(Complet(dossierPrepare), 1048576);
+                byte[] signature = SolvedexFichierBorne.Lire(Complet(dossierSignature), 4096);
 
                 SolvedexLectureDeManifeste lecture = SolvedexLecteurDeManifesteDeCoquille.VerifierPuisLire(
                     octetsManifeste, signature, env.Cle,
@@ -1493,7 +1493,7 @@ namespace SOLVEDEX.MiseAJour.Echange
             /// <summary>Le compte tel qu'il est écrit, s'il parle du même journal ; 0 sinon.</summary>
             private int LireLesTentatives(string cle)
             {
-                byte[] octets = SolvedexManifesteInstalle.LireBorne(Complet(FichierDesTentatives), 256);
+                byte[] octets = SolvedexFichierBorne.Lire(Complet(FichierDesTentatives), 256);
                 if (octets == null) return 0;
                 string texte = Encoding.ASCII.GetString(octets).Trim();
                 int egal = texte.IndexOf('=');
