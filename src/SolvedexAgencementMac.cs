@@ -21,18 +21,42 @@ namespace SOLVEDEX.MiseAJour
         bool Lancer(string script, IDictionary<string, string> variables);
     }
 
-    // SQUELETTE : à écrire.
+    // L'agencement du jeu sur le Mac : l'application installée, le dossier de travail et le système.
     public sealed class SolvedexAgencementMac
     {
-        public SolvedexAgencementMac(string installation, string travail, ISolvedexSystemeMac systeme) { throw new NotImplementedException(); }
+        public SolvedexAgencementMac(string installation, string travail, ISolvedexSystemeMac systeme)
+        {
+            Installation = installation;
+            Travail = travail;
+            Systeme = systeme;
+        }
+
         public string Installation { get; }
         public string Travail { get; }
         public ISolvedexSystemeMac Systeme { get; }
         /// <summary>Crochet facultatif, appelé après chaque étape d'une écriture (fichier, étape).</summary>
         public Action<string, string> ApresUneEcriture { get; set; }
-        public string DansLeTravail(string nom) { throw new NotImplementedException(); }
-        public string Preparation(string shellId) { throw new NotImplementedException(); }
-        public Action<string> GesteDEcriture(string nom) { throw new NotImplementedException(); }
+
+        public string DansLeTravail(string nom)
+        {
+            return Path.Combine(Travail, nom);
+        }
+
+        // La préparation d'une version ; après la remise, elle garde la version d'avant.
+        public string Preparation(string shellId)
+        {
+            return Path.Combine(Path.Combine(Travail, "preparation"), shellId);
+        }
+
+        public Action<string> GesteDEcriture(string nom)
+        {
+            Action<string, string> crochet = ApresUneEcriture;
+            if (crochet == null)
+            {
+                return null;
+            }
+            return delegate(string etape) { crochet(nom, etape); };
+        }
     }
 
     public sealed class SolvedexBilanDuDemarrageMac
