@@ -40,6 +40,14 @@ namespace SOLVEDEX.MiseAJour.Echange
 
         public IList<int> SousLaRacine(string racine, int saufPid)
         {
+            // Un processus dont l'image ne se lit pas est sauté.
+            return Parmi(p => p.Id != saufPid && EstSousLaRacine(Image(p), racine));
+        }
+
+        /// <summary>Les pids des processus que <paramref name="garde"/> retient ; un processus
+        /// qui ne se laisse pas lire est sauté.</summary>
+        private static IList<int> Parmi(Func<Process, bool> garde)
+        {
             var pids = new List<int>();
             Process[] tous;
             try { tous = Process.GetProcesses(); }
@@ -48,8 +56,8 @@ namespace SOLVEDEX.MiseAJour.Echange
             {
                 using (p)
                 {
-                    // Un processus dont l'image ne se lit pas est sauté.
-                    if (p.Id != saufPid && EstSousLaRacine(Image(p), racine)) pids.Add(p.Id);
+                    try { if (garde(p)) pids.Add(p.Id); }
+                    catch (Exception e) when (EstAttendue(e)) { }
                 }
             }
             return pids;
@@ -109,22 +117,7 @@ namespace SOLVEDEX.MiseAJour.Echange
         /// <summary>Les processus WerFault (rapports d'erreurs de Windows), la casse ignorée.</summary>
         public IList<int> RapportsDErreurs()
         {
-            var pids = new List<int>();
-            Process[] tous;
-            try { tous = Process.GetProcesses(); }
-            catch (Exception e) when (EstAttendue(e)) { return pids; }
-            foreach (Process p in tous)
-            {
-                using (p)
-                {
-                    try
-                    {
-                        if (string.Equals(p.ProcessName, "WerFault", StringComparison.OrdinalIgnoreCase)) pids.Add(p.Id);
-                    }
-                    catch (Exception e) when (EstAttendue(e)) { }
-                }
-            }
-            return pids;
+            return Parmi(p => string.Equals(p.ProcessName, "WerFault", StringComparison.OrdinalIgnoreCase));
         }
 
         public SolvedexIssueDeTerminaison Terminer(int pid, Func<SolvedexIdentiteDeProcessus, bool> identiteProuvee)
