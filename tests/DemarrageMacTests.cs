@@ -14,7 +14,7 @@ namespace SOLVEDEX.MiseAJour.Tests
 
         public DemarrageMacTests()
         {
-            _mac = new SolvedexAgencementMac(Path.Combine(_dossier, "Beep Boop Bap.app"), Path.Combine(_dossier, "travail"), new SolvedexSystemeLinux());
+            _mac = new SolvedexAgencementMac(Path.Combine(_dossier, "Jeu.app"), Path.Combine(_dossier, "travail"), new SolvedexSystemeLinux());
             Bundle(_mac.Installation, "1.3.0");
             // Après la remise, la préparation de 1.3.0 garde l'ancienne installation.
             Bundle(_mac.Preparation("1.3.0"), "1.2.0");
@@ -96,7 +96,7 @@ namespace SOLVEDEX.MiseAJour.Tests
                 Bundle(sauvegarde, degat == "autre-version" ? "1.1.0" : "1.2.0");
                 if (degat == "sans-executable")
                 {
-                    File.Delete(Path.Combine(sauvegarde, "Contents", "MacOS", "beep"));
+                    File.Delete(Path.Combine(sauvegarde, "Contents", "MacOS", "jeu"));
                 }
             }
             else if (degat == "sans-installation")
@@ -181,9 +181,9 @@ namespace SOLVEDEX.MiseAJour.Tests
         private static void Bundle(string app, string version)
         {
             Directory.CreateDirectory(Path.Combine(app, "Contents", "MacOS"));
-            File.WriteAllText(Path.Combine(app, "Contents", "Info.plist"), "<?xml version=\"1.0\"?>\n<plist version=\"1.0\"><dict>\n\t<key>CFBundleExecutable</key>\n\t<string>beep</string>\n"
+            File.WriteAllText(Path.Combine(app, "Contents", "Info.plist"), "<?xml version=\"1.0\"?>\n<plist version=\"1.0\"><dict>\n\t<key>CFBundleExecutable</key>\n\t<string>jeu</string>\n"
                 + "\t<key>CFBundleShortVersionString</key>\n\t<string>" + version + "</string>\n</dict></plist>\n");
-            File.WriteAllText(Path.Combine(app, "Contents", "MacOS", "beep"), "#!/bin/sh\n");
+            File.WriteAllText(Path.Combine(app, "Contents", "MacOS", "jeu"), "#!/bin/sh\n");
         }
 
         private static string Version(string app)
