@@ -50,5 +50,14 @@ namespace SOLVEDEX.MiseAJour
         {
             return Convert.ToHexString(octets).ToLowerInvariant();
         }
+
+        /// <summary>Une empreinte telle que Hex l'écrit : 64 chiffres hexadécimaux minuscules.</summary>
+        public static bool EstUneEmpreinte(string texte)
+        {
+            if (texte == null || texte.Length != 64) return false;
+            foreach (char c in texte)
+                if (!((c >= '0' && c <= '9') || (c >= 'a' && c <= 'f'))) return false;
+            return true;
+        }
     }
 }

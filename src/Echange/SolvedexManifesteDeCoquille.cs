@@ -220,7 +220,7 @@ namespace SOLVEDEX.MiseAJour.Echange
                         string sha = Texte(element, "sha256");
                         if (chemin == null || sha == null
                             || !element.TryGetProperty("taille", out JsonElement nombre) || nombre.ValueKind != JsonValueKind.Number
-                            || !nombre.TryGetInt64(out long taille) || taille < 0 || !EstUneEmpreinte(sha)
+                            || !nombre.TryGetInt64(out long taille) || taille < 0 || !SolvedexEmpreinte.EstUneEmpreinte(sha)
                             || !SolvedexCheminDeCoquille.EstValide(chemin) || SolvedexCheminDeCoquille.EstReserve(chemin)
                             || !vus.Add(chemin))
                             return null;
@@ -244,13 +244,6 @@ namespace SOLVEDEX.MiseAJour.Echange
                 ? valeur.GetString() : null;
         }
 
-        private static bool EstUneEmpreinte(string sha)
-        {
-            if (sha.Length != 64) return false;
-            foreach (char c in sha)
-                if (!((c >= '0' && c <= '9') || (c >= 'a' && c <= 'f'))) return false;
-            return true;
-        }
     }
 
     public static class SolvedexComparaisonDeFichier

@@ -81,8 +81,8 @@ namespace SOLVEDEX.MiseAJour.Echange
                 bool deplacer = c.Length == 5 && c[0] == "deplacer";
                 bool remplacer = c.Length == 8 && c[0] == "remplacer";
                 if (!(deplacer || remplacer) || c[1].Length == 0 || c[2].Length == 0
-                    || !LireNombre(c[3], out taille) || !EstUneEmpreinte(c[4])
-                    || (remplacer && (c[5].Length == 0 || !LireNombre(c[6], out tailleRemplacee) || !EstUneEmpreinte(c[7]))))
+                    || !LireNombre(c[3], out taille) || !SolvedexEmpreinte.EstUneEmpreinte(c[4])
+                    || (remplacer && (c[5].Length == 0 || !LireNombre(c[6], out tailleRemplacee) || !SolvedexEmpreinte.EstUneEmpreinte(c[7]))))
                     return false;
                 lus.Add(remplacer
                     ? SolvedexDeplacement.Remplacement(c[1], c[2], taille, c[4], c[5], tailleRemplacee, c[7])
@@ -117,14 +117,6 @@ namespace SOLVEDEX.MiseAJour.Echange
         private static bool LireNombre(string texte, out long valeur)
         {
             return long.TryParse(texte, NumberStyles.None, CultureInfo.InvariantCulture, out valeur);
-        }
-
-        private static bool EstUneEmpreinte(string texte)
-        {
-            if (texte.Length != 64) return false;
-            foreach (char c in texte)
-                if (!((c >= '0' && c <= '9') || (c >= 'a' && c <= 'f'))) return false;
-            return true;
         }
     }
 }
