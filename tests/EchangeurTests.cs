@@ -1,4 +1,5 @@
 using System;
+using System.Diagnostics;
 using System.IO;
 using SOLVEDEX.MiseAJour.Echange;
 using Xunit;
@@ -67,6 +68,36 @@ namespace SOLVEDEX.MiseAJour.Tests
                 Assert.Equal(SolvedexCodesDeSortie.EchangeRestaure, banc.Executer("echanger", "--plan", plan));
                 AssertAncienneInstallation(banc);
                 Assert.Contains("\"motif\":\"deplacement-impossible\"", banc.Lire("Depannage/maj/resultat.json"));
+            }
+        }
+
+        [Fact]
+        public void UnJeuFigeEstTerminePuisEchange()
+        {
+            using (var banc = new Banc())
+            {
+                string plan = Echanger(banc);
+                File.Delete(banc.Chemin("Jeu.exe"));
+                File.Copy(File.Exists("/bin/sleep") ? "/bin/sleep" : "/usr/bin/sleep", banc.Chemin("Jeu.exe"));
+                using (Process jeu = Process.Start(new ProcessStartInfo(banc.Chemin("Jeu.exe"), "60") { WorkingDirectory = banc.Racine }))
+                {
+                    try
+                    {
+                        System.Threading.Thread.Sleep(100);
+                        banc.Env.DebutDuProgramme = DateTime.UtcNow;
+                        banc.Env.AttenteAvantDeTerminerLeJeu = TimeSpan.FromMilliseconds(300);
+                        Assert.Equal(0, banc.Executer("echanger", "--plan", plan, "--pid", jeu.Id.ToString()));
+
+                        Assert.Contains("jeu=termine-par-l-echangeur cause=delai", banc.Lire("Depannage/maj/echangeur.log"));
+                        Assert.Contains("resultat=ok", banc.Lire("Depannage/maj/echangeur.log"));
+                        foreach (string[] f in Neufs) Assert.Equal(f[1], banc.Lire(f[0]));
+                        Assert.True(jeu.HasExited);
+                    }
+                    finally
+                    {
+                        if (!jeu.HasExited) jeu.Kill();
+                    }
+                }
             }
         }
 

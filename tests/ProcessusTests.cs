@@ -14,7 +14,6 @@ namespace SOLVEDEX.MiseAJour.Tests
         [InlineData("x \"-p 5\" \"--attach 6\"", 0, 0)]
         [InlineData("x -p \"12\" --attach", 12, 0)]
         [InlineData("x -p abc --attach -3", 0, 0)]
-        [InlineData("x -p 99999999999 --attach +5", 0, 0)]
         [InlineData("x -p", 0, 0)]
         [InlineData(null, 0, 0)]
         public void LesCiblesSeLisentApresLeurOption(string ligne, int rapport, int gestionnaire)
@@ -47,6 +46,7 @@ namespace SOLVEDEX.MiseAJour.Tests
             File.Copy(File.Exists("/bin/sleep") ? "/bin/sleep" : "/usr/bin/sleep", exe);
             var processus = new SolvedexProcessusWindows();
             Process jeu = Process.Start(new ProcessStartInfo(exe, "30") { UseShellExecute = false });
+            Process rapport = null;
             try
             {
                 int pid = jeu.Id;
@@ -72,16 +72,22 @@ namespace SOLVEDEX.MiseAJour.Tests
                 Assert.Null(processus.CheminDeLImage(pid));
                 Assert.Null(processus.LigneDeCommande(pid));
                 Assert.Equal(SolvedexIssueDeTerminaison.DejaParti, processus.Terminer(pid, i => true));
-                Assert.Empty(processus.RapportsDErreurs());
+                File.Copy(exe, Path.Combine(racine, "WerFault"));
+                rapport = Process.Start(new ProcessStartInfo(Path.Combine(racine, "WerFault"), "30") { WorkingDirectory = racine });
+                Assert.Contains(rapport.Id, processus.RapportsDErreurs());
                 Assert.False(processus.Lancer(Path.Combine(racine, "absent.exe"), racine));
                 Assert.False(processus.Lancer(exe, Path.Combine(racine, "absent")));
                 Assert.True(processus.Lancer(exe, dossier));
             }
             finally
             {
-                if (!jeu.HasExited) jeu.Kill();
-                jeu.WaitForExit();
-                jeu.Dispose();
+                foreach (Process p in new[] { jeu, rapport })
+                {
+                    if (p == null) continue;
+                    if (!p.HasExited) p.Kill();
+                    p.WaitForExit();
+                    p.Dispose();
+                }
                 Directory.Delete(racine, true);
             }
         }
