@@ -105,7 +105,8 @@ namespace SOLVEDEX.MiseAJour
             return motif.Length == 0 ? videAccepte : Codes.Contains(motif);
         }
 
-        private static string Chaine(JsonElement objet, string nom)
+        /// <summary>La chaîne de cette propriété, ou null si elle manque ou n'est pas une chaîne.</summary>
+        internal static string Chaine(JsonElement objet, string nom)
         {
             return objet.TryGetProperty(nom, out JsonElement valeur) && valeur.ValueKind == JsonValueKind.String
                 ? valeur.GetString() : null;

@@ -203,9 +203,9 @@ namespace SOLVEDEX.MiseAJour.Echange
                 {
                     JsonElement racine = document.RootElement;
                     if (racine.ValueKind != JsonValueKind.Object) return null;
-                    string shellId = Texte(racine, "shell_id");
-                    string executable = Texte(racine, "executable");
-                    string commit = Texte(racine, "build_commit");
+                    string shellId = SolvedexResultatDEchange.Chaine(racine, "shell_id");
+                    string executable = SolvedexResultatDEchange.Chaine(racine, "executable");
+                    string commit = SolvedexResultatDEchange.Chaine(racine, "build_commit");
                     if (shellId == null || executable == null || commit == null
                         || !racine.TryGetProperty("fichiers", out JsonElement liste) || liste.ValueKind != JsonValueKind.Array)
                         return null;
@@ -216,8 +216,8 @@ namespace SOLVEDEX.MiseAJour.Echange
                     foreach (JsonElement element in liste.EnumerateArray())
                     {
                         if (element.ValueKind != JsonValueKind.Object) return null;
-                        string chemin = Texte(element, "chemin");
-                        string sha = Texte(element, "sha256");
+                        string chemin = SolvedexResultatDEchange.Chaine(element, "chemin");
+                        string sha = SolvedexResultatDEchange.Chaine(element, "sha256");
                         if (chemin == null || sha == null
                             || !element.TryGetProperty("taille", out JsonElement nombre) || nombre.ValueKind != JsonValueKind.Number
                             || !nombre.TryGetInt64(out long taille) || taille < 0 || !SolvedexEmpreinte.EstUneEmpreinte(sha)
@@ -237,13 +237,6 @@ namespace SOLVEDEX.MiseAJour.Echange
                 return null;
             }
         }
-
-        private static string Texte(JsonElement objet, string nom)
-        {
-            return objet.TryGetProperty(nom, out JsonElement valeur) && valeur.ValueKind == JsonValueKind.String
-                ? valeur.GetString() : null;
-        }
-
     }
 
     public static class SolvedexComparaisonDeFichier
