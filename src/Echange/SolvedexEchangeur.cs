@@ -958,6 +958,8 @@ namespace SOLVEDEX.MiseAJour.Echange
 
                 journal.Ecrire("restauration=echange-interrompu tentative=" +
                                tentative.ToString(CultureInfo.InvariantCulture));
+                // The result is not needed here: TryLire always hands out its collections, with the
+                // keys read before a broken line, and Restaurer below judges the journal itself.
                 SolvedexTransaction.TryLire(Complet("Depannage/maj/echange-en-cours.txt"),
                                        out Dictionary<string, string> ecrites, out List<SolvedexDeplacement> _);
                 // Values from the journal are kept only if they are canonical shell ids; anything
