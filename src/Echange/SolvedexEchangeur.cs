@@ -33,7 +33,7 @@ namespace SOLVEDEX.MiseAJour.Echange
         public static int Executer(string[] args, SolvedexEnvironnementDEchange env)
         {
             // A missing environment or root gives code 13 before any log is opened.
-            if (env == null || string.IsNullOrEmpty(env.Racine)) return 13;
+            if (env == null || string.IsNullOrEmpty(env.Racine)) return SolvedexCodesDeSortie.ErreurInterne;
             SolvedexOptionsDEchange options;
             bool lisibles = SolvedexOptionsDEchange.TryLire(args, out options);
 
@@ -41,8 +41,8 @@ namespace SOLVEDEX.MiseAJour.Echange
             {
                 if (!lisibles)
                 {
-                    journal.Ecrire("arguments=invalides code=" + 2);
-                    return 2;
+                    journal.Ecrire("arguments=invalides code=" + SolvedexCodesDeSortie.ArgumentsInvalides);
+                    return SolvedexCodesDeSortie.ArgumentsInvalides;
                 }
 
                 journal.Ecrire("demarrage mode=" + options.Mode + " pid=" +
@@ -54,7 +54,7 @@ namespace SOLVEDEX.MiseAJour.Echange
                                    : " cle-utilisable=non"));
                 try
                 {
-                    var session = new global::SOLVEDEX.MiseAJour.Echange.SolvedexEchangeur.Session(env, options, journal);
+                    var session = new Session(env, options, journal);
                     int code = session.Jouer();
                     journal.Ecrire("fin code=" + code.ToString(CultureInfo.InvariantCulture));
                     return code;
@@ -62,7 +62,7 @@ namespace SOLVEDEX.MiseAJour.Echange
                 catch (Exception exception)
                 {
                     journal.Ecrire("erreur-interne " + SolvedexJournalTexte.Decrire(exception));
-                    return 13;
+                    return SolvedexCodesDeSortie.ErreurInterne;
                 }
             }
         }
@@ -177,7 +177,7 @@ namespace SOLVEDEX.MiseAJour.Echange
                     {
                         journal.Ecrire("plan=refuse motif=" + refus);
                         EcrireLeResultat("non-installee", "plan-illisible");
-                        return 3;
+                        return SolvedexCodesDeSortie.PlanIllisible;
                     }
                 }
 
@@ -195,7 +195,7 @@ namespace SOLVEDEX.MiseAJour.Echange
                             (options.Mode == SolvedexModeDEchange.Echanger
                                  ? "jeu-ou-echangeur-encore-ouvert"
                                  : "reparation-en-attente"));
-                    return 4;
+                    return SolvedexCodesDeSortie.JeuToujoursOuvert;
                 }
 
                 using (FileStream verrou = PrendreLeVerrou())
@@ -204,7 +204,7 @@ namespace SOLVEDEX.MiseAJour.Echange
                     {
                         journal.Ecrire("verrou=occupe");
                         EcrireLeResultat("non-installee", "verrou-occupe");
-                        return 5;
+                        return SolvedexCodesDeSortie.VerrouOccupe;
                     }
 
                     // Un échange est resté mi-chemin : c'est lui, d'abord, qu'il faut mener à
@@ -217,7 +217,7 @@ namespace SOLVEDEX.MiseAJour.Echange
                     if (options.Mode != SolvedexModeDEchange.Echanger)
                     {
                         journal.Ecrire("restauration=rien-a-restaurer");
-                        return 1;
+                        return SolvedexCodesDeSortie.RienAFaire;
                     }
                     return Echanger();
                 }
@@ -298,14 +298,14 @@ namespace SOLVEDEX.MiseAJour.Echange
                     // When the creation time could not be read at the start, the game is only
                     // checked for being alive; otherwise a different creation time means the PID
                     // now belongs to another process.
-                    DateTime? se = creationDuJeu == null ? (DateTime?)null : env.Processus.MomentDeCreation(jeu);
-                    return se == null || se.Value == creationDuJeu.Value;
+                    DateTime? creationActuelle = creationDuJeu == null ? null : env.Processus.MomentDeCreation(jeu);
+                    return creationActuelle == null || creationActuelle.Value == creationDuJeu.Value;
                 }
 
                 bool jeuVivant = RelieAuJeu();
                 // If the game is already gone at the start, the crash-handler grace period is
                 // measured from zero; with no PID at all it never starts.
-                TimeSpan? jeuFerme = jeuVivant || jeu <= 0 ? null : (TimeSpan?)TimeSpan.Zero;
+                TimeSpan? jeuFerme = jeuVivant || jeu <= 0 ? null : TimeSpan.Zero;
                 TimeSpan? signalementRepere = null;
                 TimeSpan prochainCoupDOeil = TimeSpan.Zero;
                 bool echangeur = false;
@@ -364,11 +364,8 @@ namespace SOLVEDEX.MiseAJour.Echange
                             // termination attempt.
                             if (!gestionnairesVus.Add(pid)) continue;
                             if (!PorteLeNomDUnGestionnaireDePlantage(env.Processus.CheminDeLImage(pid))) continue;
-                            // The game's PID is copied into a local so the identity check captures
-                            // a fixed value.
-                            int cible = jeu;
                             SolvedexIssueDeTerminaison issue = env.Processus.Terminer(pid,
-                                identite => EstSonGestionnaireDePlantage(identite, cible));
+                                identite => EstSonGestionnaireDePlantage(identite, jeu));
                             if (issue == SolvedexIssueDeTerminaison.Terminee || issue == SolvedexIssueDeTerminaison.Refusee)
                                 journal.Ecrire("gestionnaire-de-plantage=termine apres_ms=" + Ms(ecoule)
                                     + " resultat=" + (issue == SolvedexIssueDeTerminaison.Terminee ? "ok" : "refuse"));
@@ -590,7 +587,7 @@ namespace SOLVEDEX.MiseAJour.Echange
                 string dossierPrepare = SolvedexDossierDeMiseAJour.ManifestePrepare(plan.ShellId);
                 string dossierSignature = SolvedexDossierDeMiseAJour.SignaturePreparee(plan.ShellId);
                 if (!SansPointDAnalyse(dossierPrepare) || !SansPointDAnalyse(dossierSignature))
-                    return Echouer("point-d-analyse-refuse", 9);
+                    return Echouer("point-d-analyse-refuse", SolvedexCodesDeSortie.PreparationRefusee);
                 // The manifest is capped at 1048576 bytes and the signature at 4096 bytes.
                 byte[] octetsManifeste = SolvedexFichierBorne.Lire(Complet(dossierPrepare), 1048576);
                 byte[] signature = SolvedexFichierBorne.Lire(Complet(dossierSignature), 4096);
@@ -608,7 +605,7 @@ namespace SOLVEDEX.MiseAJour.Echange
                 {
                     journal.Ecrire("manifeste=refuse motif=" + lecture.Motif);
                     // A missing key gives code 6; every other manifest refusal gives code 7.
-                    return Echouer(lecture.Motif, lecture.Motif == "cle-absente" ? 6 : 7);
+                    return Echouer(lecture.Motif, lecture.Motif == "cle-absente" ? SolvedexCodesDeSortie.CleAbsente : SolvedexCodesDeSortie.ManifesteRefuse);
                 }
                 SolvedexManifesteDeCoquille manifeste = lecture.Manifeste;
                 journal.Ecrire("manifeste=verifie shell_id=" + manifeste.ShellId + " fichiers=" +
@@ -674,25 +671,25 @@ namespace SOLVEDEX.MiseAJour.Echange
                                    "/" + deplacements.Count.ToString(CultureInfo.InvariantCulture) + " " +
                                    SolvedexJournalTexte.Decrire(exception));
                     // Sans journal sur le disque, rien n'a été déplacé : rien à restaurer.
-                    if (!System.IO.File.Exists(chemin) || !SansPointDAnalyse("Depannage/maj/echange-en-cours.txt"))
+                    if (!File.Exists(chemin) || !SansPointDAnalyse("Depannage/maj/echange-en-cours.txt"))
                         return Echouer(exception is Refus refus ? refus.Motif : "ecriture-impossible",
-                                       exception is Refus r ? r.Code : 9);
+                                       exception is Refus r ? r.Code : SolvedexCodesDeSortie.PreparationRefusee);
                     IssueDeRestauration restauration = Restaurer();
                     if (restauration == IssueDeRestauration.InstallationModifiee)
                         return RenoncerSurUneInstallationModifiee(plan.ShellId, plan.AncienShellId, plan.ExecutableActuel);
                     if (restauration != IssueDeRestauration.Complete)
                     {
                         EcrireLeResultat("restauration-incomplete", "deplacement-impossible");
-                        return 11;
+                        return SolvedexCodesDeSortie.RestaurationIncomplete;
                     }
                     SupprimerSiVide(sauvegarde);
                     EcrireLeResultat("non-installee", "deplacement-impossible");
                     Relancer(plan.ExecutableActuel);
-                    return 10;
+                    return SolvedexCodesDeSortie.EchangeRestaure;
                 }
 
                 // L'échange est fini : on l'annonce, puis on tourne la page avant de relancer.
-                System.IO.File.Delete(chemin);
+                File.Delete(chemin);
                 Etape("valide");
                 journal.Ecrire("echange=installe shell_id=" + manifeste.ShellId + " deplacements=" +
                                deplacements.Count.ToString(CultureInfo.InvariantCulture) + " sauvegarde=" + sauvegarde);
@@ -707,7 +704,7 @@ namespace SOLVEDEX.MiseAJour.Echange
                 // The relaunch uses the executable named by the new manifest, not the one named by
                 // the plan.
                 Relancer(manifeste.Executable);
-                return 0;
+                return SolvedexCodesDeSortie.Installee;
             }
 
             private void Etape(string quoi)
@@ -779,12 +776,12 @@ namespace SOLVEDEX.MiseAJour.Echange
                         continue;
                     }
                     if (present && !dejaPresent)
-                        throw new Refus("deplacement-impossible", 9);
+                        throw new Refus("deplacement-impossible", SolvedexCodesDeSortie.PreparationRefusee);
 
                     // The prepared file is flushed to disk, then read back and hashed, so that
                     // what gets moved is exactly the checked content.
-                    if (!System.IO.File.Exists(prepareExact))
-                        throw new Refus("fichier-manquant", 8);
+                    if (!File.Exists(prepareExact))
+                        throw new Refus("fichier-manquant", SolvedexCodesDeSortie.FichierInvalide);
 
                     // Le contenu posé est celui qu'on a vérifié.
                     Forcer(preparation);
@@ -797,7 +794,7 @@ namespace SOLVEDEX.MiseAJour.Echange
                         journal.Ecrire("verification=refusee fichier=" + fichier.Chemin);
                         Relacher(preparation);
                         SupprimerLeFichier(preparation);
-                        throw new Refus("fichier-prepare-invalide", 8);
+                        throw new Refus("fichier-prepare-invalide", SolvedexCodesDeSortie.FichierInvalide);
                     }
                     passes++;
 
@@ -812,15 +809,14 @@ namespace SOLVEDEX.MiseAJour.Echange
                     }
                     else
                     {
-                        if (System.IO.Directory.Exists(complet))
-                            throw new Refus("conflit-fichier-dossier", 9);
+                        if (Directory.Exists(complet))
+                            throw new Refus("conflit-fichier-dossier", SolvedexCodesDeSortie.PreparationRefusee);
                         ExigerAucunParentFichier(fichier.Chemin);
                         bool courant = string.Equals(fichier.Chemin, manifeste.Executable,
                                                      StringComparison.OrdinalIgnoreCase);
                         // The game executable that is already present is swapped in place through
                         // a copy-then-replace, so its path always holds a file.
-                        bool move = dejaPresent && courant;
-                        if (move)
+                        if (dejaPresent && courant)
                         {
                             courants.Add(SolvedexDeplacement.Remplacement(preparation, fichier.Chemin,
                                 fichier.Taille, fichier.Sha256, sauvegarde + "/" + fichier.Chemin, taille, sha));
@@ -848,29 +844,29 @@ namespace SOLVEDEX.MiseAJour.Echange
                         continue;
                     string ancienComplet = Exiger(chemin);
                     ExigerSansPointDAnalyse(chemin);
-                    if (System.IO.File.Exists(ancienComplet)) Sauvegarder(chemin, sauvegarde, retirees);
+                    if (File.Exists(ancienComplet)) Sauvegarder(chemin, sauvegarde, retirees);
                 }
 
                 // This checks again, once all planning is done, that no planned target has turned
                 // into a folder in the meantime.
                 foreach (string chemin in vus)
                 {
-                    if (System.IO.Directory.Exists(Exiger(chemin)))
-                        throw new Refus("conflit-fichier-dossier", 9);
+                    if (Directory.Exists(Exiger(chemin)))
+                        throw new Refus("conflit-fichier-dossier", SolvedexCodesDeSortie.PreparationRefusee);
                 }
 
                 // Le manifeste signé et sa signature, posés avec l'installation.
-                string preparation2 = SolvedexDossierDeMiseAJour.Preparation(manifeste.ShellId);
-                string cheminS = preparation2 + "/coquille-installee.json";
-                string cheminSig = preparation2 + "/coquille-installee.json.sig";
+                string dossierDePreparation = SolvedexDossierDeMiseAJour.Preparation(manifeste.ShellId);
+                string cheminDuManifeste = dossierDePreparation + "/coquille-installee.json";
+                string cheminDeLaSignature = dossierDePreparation + "/coquille-installee.json.sig";
                 byte[] octetsManifeste = manifeste.OctetsSignes();
-                EcrireNeuf(cheminS, octetsManifeste);
-                EcrireNeuf(cheminSig, signature);
+                EcrireNeuf(cheminDuManifeste, octetsManifeste);
+                EcrireNeuf(cheminDeLaSignature, signature);
                 Sauvegarder("Depannage/coquille-installee.json", sauvegarde, documents);
-                documents.Add(new SolvedexDeplacement(cheminS, "Depannage/coquille-installee.json",
+                documents.Add(new SolvedexDeplacement(cheminDuManifeste, "Depannage/coquille-installee.json",
                                   octetsManifeste.Length, SolvedexEmpreinte.Hex(SolvedexEmpreinte.Sha256(octetsManifeste))));
                 Sauvegarder("Depannage/coquille-installee.json.sig", sauvegarde, documents);
-                documents.Add(new SolvedexDeplacement(cheminSig, "Depannage/coquille-installee.json.sig",
+                documents.Add(new SolvedexDeplacement(cheminDeLaSignature, "Depannage/coquille-installee.json.sig",
                                   signature.Length, SolvedexEmpreinte.Hex(SolvedexEmpreinte.Sha256(signature))));
 
                 // Move order: removals, then prepared files, then the game executable, then the
@@ -920,7 +916,7 @@ namespace SOLVEDEX.MiseAJour.Echange
                     liste.Add(new SolvedexDeplacement(chemin, sauvegarde + "/" + chemin, taille, sha));
                     return;
                 }
-                if (present) throw new Refus("deplacement-impossible", 9);
+                if (present) throw new Refus("deplacement-impossible", SolvedexCodesDeSortie.PreparationRefusee);
             }
 
             /// <summary>
@@ -934,11 +930,11 @@ namespace SOLVEDEX.MiseAJour.Echange
                 {
                     string chemin = SolvedexDossierDeMiseAJour.Sauvegarde(plan.AncienShellId, n);
                     string complet = Exiger(chemin);
-                    if (!System.IO.Directory.Exists(complet)
-                        && !System.IO.File.Exists(complet))
+                    if (!Directory.Exists(complet)
+                        && !File.Exists(complet))
                         return chemin;
                 }
-                throw new Refus("ecriture-impossible", 9);
+                throw new Refus("ecriture-impossible", SolvedexCodesDeSortie.PreparationRefusee);
             }
 
             // ------------------------------------------------------------------
@@ -986,7 +982,7 @@ namespace SOLVEDEX.MiseAJour.Echange
                         SupprimerSiVide(sauvegarde);
                     EcrireLeResultat("restauree", "echange-interrompu", shellId, ancien);
                     if (SolvedexPlanDEchange.EstUnExecutableALaRacine(executableActuel)) Relancer(executableActuel);
-                    return 12;
+                    return SolvedexCodesDeSortie.EchangePrecedentRestaure;
                 }
 
                 // Après trop de tentatives, le journal est mis à l'écart comme abandonné.
@@ -996,7 +992,7 @@ namespace SOLVEDEX.MiseAJour.Echange
                         journal.Ecrire("restauration=abandon-impossible");
                 }
                 EcrireLeResultat("restauration-incomplete", "echange-interrompu", shellId, ancien);
-                return 11;
+                return SolvedexCodesDeSortie.RestaurationIncomplete;
             }
 
             private enum IssueDeRestauration
@@ -1108,7 +1104,7 @@ namespace SOLVEDEX.MiseAJour.Echange
                 // The journal is deleted only after every gesture has been played; a failure
                 // leaves it on disk, so the next run sees an interrupted swap and tries again from
                 // the same journal.
-                System.IO.File.Delete(chemin);
+                File.Delete(chemin);
                 Etape("restauration-complete");
                 journal.Ecrire("restauration=complete deplacements=" + gestes.Count.ToString(CultureInfo.InvariantCulture)
                                + "/" + deplacements.Count.ToString(CultureInfo.InvariantCulture));
@@ -1366,7 +1362,7 @@ namespace SOLVEDEX.MiseAJour.Echange
             {
                 if (simule.TryGetValue(relatif, out EtatSimule etat)) return etat.Present;
                 string complet = Complet(relatif);
-                return complet != null && System.IO.File.Exists(complet);
+                return complet != null && File.Exists(complet);
             }
 
             private SolvedexVerdictDeContenu Verdict(Dictionary<string, EtatSimule> simule, string relatif,
@@ -1437,7 +1433,7 @@ namespace SOLVEDEX.MiseAJour.Echange
                 }
                 else if (SolvedexPlanDEchange.EstUnExecutableALaRacine(executableActuel))
                     Relancer(executableActuel);
-                return 14;
+                return SolvedexCodesDeSortie.InstallationModifiee;
             }
 
             /// <summary>
@@ -1485,10 +1481,10 @@ namespace SOLVEDEX.MiseAJour.Echange
             /// lui ; « illisible » s'il ne se lit pas.</summary>
             private string CleDuJournal()
             {
-                // The journal is read for hashing with a cap of 8388608 bytes; a journal that
+                // The journal is read for hashing with the journal's own cap; a journal that
                 // cannot be read is keyed as "illisible", so all unreadable journals share a
                 // counter.
-                byte[] octets = SolvedexFichierBorne.Lire(Complet("Depannage/maj/echange-en-cours.txt"), 8388608);
+                byte[] octets = SolvedexFichierBorne.Lire(Complet("Depannage/maj/echange-en-cours.txt"), SolvedexTransaction.TailleMax);
                 return octets == null ? "illisible" : SolvedexEmpreinte.Hex(SolvedexEmpreinte.Sha256(octets));
             }
 
@@ -1503,7 +1499,7 @@ namespace SOLVEDEX.MiseAJour.Echange
                 // count that is not a plain unsigned integer reads as 0.
                 if (egal <= 0 || !string.Equals(texte.Substring(0, egal), cle, StringComparison.Ordinal)) return 0;
                 return int.TryParse(texte.Substring(egal + 1), NumberStyles.None,
-                                    CultureInfo.InvariantCulture, out int value) ? value : 0;
+                                    CultureInfo.InvariantCulture, out int nombre) ? nombre : 0;
             }
 
             private void EcrireLesTentatives(string cle, int valeur)
@@ -1562,7 +1558,7 @@ namespace SOLVEDEX.MiseAJour.Echange
                 string complet = Complet(executable);
                 // The expected size and hash are read before RelacherTout clears the holds; the
                 // measured fingerprints themselves are kept.
-                bool teneun = empreintes.TryGetValue(executable, out KeyValuePair<long, string> attendu);
+                bool empreinteConnue = empreintes.TryGetValue(executable, out KeyValuePair<long, string> attendu);
                 RelacherTout();
                 if (complet == null)
                 {
@@ -1583,7 +1579,7 @@ namespace SOLVEDEX.MiseAJour.Echange
                                        (raison == SolvedexFichierTenu.Issue.Absent ? string.Empty : " cause=garde-impossible"));
                         return;
                     }
-                    if (teneun && !executableTenu.Porte(attendu.Key, attendu.Value))
+                    if (empreinteConnue && !executableTenu.Porte(attendu.Key, attendu.Value))
                     {
                         journal.Ecrire("relance executable=" + executable + " lance=non" +
                                        " cause=executable-change-depuis-sa-pose");
@@ -1604,7 +1600,7 @@ namespace SOLVEDEX.MiseAJour.Echange
             private string Exiger(string relatif)
             {
                 string complet = Complet(relatif);
-                if (complet == null) throw new Refus("chemin-trop-long", 9);
+                if (complet == null) throw new Refus("chemin-trop-long", SolvedexCodesDeSortie.PreparationRefusee);
                 return complet;
             }
 
@@ -1615,13 +1611,13 @@ namespace SOLVEDEX.MiseAJour.Echange
                 // "a" are checked, and an existing file at either refuses the plan.
                 for (int slash = relatif.LastIndexOf('/'); slash > 0; slash = relatif.LastIndexOf('/', slash - 1))
                     if (File.Exists(Exiger(relatif.Substring(0, slash))))
-                        throw new Refus("conflit-fichier-dossier", 9);
+                        throw new Refus("conflit-fichier-dossier", SolvedexCodesDeSortie.PreparationRefusee);
             }
 
             /// <summary>La barrière du point d'analyse en forme d'exception.</summary>
             private void ExigerSansPointDAnalyse(string relatif)
             {
-                if (!SansPointDAnalyse(relatif)) throw new Refus("point-d-analyse-refuse", 9);
+                if (!SansPointDAnalyse(relatif)) throw new Refus("point-d-analyse-refuse", SolvedexCodesDeSortie.PreparationRefusee);
             }
 
             private bool SansPointDAnalyse(string relatif) { return SolvedexCheminDeCoquille.SansPointDAnalyse(env.Racine, relatif); }
@@ -1750,7 +1746,7 @@ namespace SOLVEDEX.MiseAJour.Echange
                     throw new IOException("remplacement-impossible");
 
                 // Le nouveau contenu est mis sur le disque avant le remplacement.
-                bool dejaTenu = tenus.TryGetValue(sourceRel, out SolvedexFichierTenu tenuLiens);
+                bool dejaTenu = tenus.TryGetValue(sourceRel, out SolvedexFichierTenu sourceTenue);
                 if (!dejaTenu)
                 {
                     // A flush failure here is only logged, and the replace still goes ahead.
@@ -1770,9 +1766,9 @@ namespace SOLVEDEX.MiseAJour.Echange
                 }
                 if (dejaTenu)
                 {
-                    Reprendre(() => tenuLiens.Renommer(cible, true));
+                    Reprendre(() => sourceTenue.Renommer(cible, true));
                     tenus.Remove(sourceRel);
-                    tenus[cibleRel] = tenuLiens;
+                    tenus[cibleRel] = sourceTenue;
                     DeplacerLEmpreinte(sourceRel, cibleRel);
                 }
                 else
@@ -1838,10 +1834,10 @@ namespace SOLVEDEX.MiseAJour.Echange
                     if (File.Exists(complet)) File.Delete(complet);
                 }
                 catch (Exception exception) when (exception is IOException || exception is UnauthorizedAccessException)
-                { throw new Refus("ecriture-impossible", 9); }
+                { throw new Refus("ecriture-impossible", SolvedexCodesDeSortie.PreparationRefusee); }
                 ecrit = SolvedexFichierTenu.Creer(complet, flux => flux.Write(octets, 0, octets.Length),
                                              out contenu, out errno);
-                if (ecrit == null) throw new Refus("ecriture-impossible", 9);
+                if (ecrit == null) throw new Refus("ecriture-impossible", SolvedexCodesDeSortie.PreparationRefusee);
                 tenus[relatif] = ecrit;
                 // Counts files made durable, for the "durcissement" log line; a new write counts
                 // as one.
@@ -1858,7 +1854,7 @@ namespace SOLVEDEX.MiseAJour.Echange
                 catch (Exception exception) when (exception is IOException || exception is UnauthorizedAccessException)
                 {
                     journal.Ecrire("durcissement=impossible fichier=" + relatif + " " + SolvedexJournalTexte.Decrire(exception));
-                    throw new Refus("ecriture-impossible", 9);
+                    throw new Refus("ecriture-impossible", SolvedexCodesDeSortie.PreparationRefusee);
                 }
                 forces++;
             }

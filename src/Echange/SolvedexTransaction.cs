@@ -13,7 +13,7 @@ namespace SOLVEDEX.MiseAJour.Echange
     public sealed class SolvedexTransaction : IDisposable
     {
         private const string Entete = "solvedex-echange-journal-v1";
-        private const long TailleMax = 8388608;
+        internal const long TailleMax = 8388608;
 
         private readonly FileStream flux;
 
