@@ -308,7 +308,7 @@ namespace SOLVEDEX.MiseAJour.Echange
                 TimeSpan? jeuFerme = jeuVivant || jeu <= 0 ? null : TimeSpan.Zero;
                 TimeSpan? signalementRepere = null;
                 TimeSpan prochainCoupDOeil = TimeSpan.Zero;
-                bool echangeur = false;
+                bool termineParLEchangeur = false;
                 var gestionnairesVus = new HashSet<int>();
 
                 while (true)
@@ -320,7 +320,7 @@ namespace SOLVEDEX.MiseAJour.Echange
                         jeuVivant = false;
                         jeuFerme = ecoule;
                         journal.Ecrire("jeu=ferme apres_ms=" + Ms(ecoule)
-                            + (echangeur ? " par=echangeur" : string.Empty));
+                            + (termineParLEchangeur ? " par=echangeur" : string.Empty));
                     }
 
                     // The swapper's own PID is excluded, otherwise the wait could never see an
@@ -343,13 +343,13 @@ namespace SOLVEDEX.MiseAJour.Echange
                             }
                         }
 
-                        bool degraine = signalementRepere != null
+                        bool graceEcoulee = signalementRepere != null
                             && ecoule - signalementRepere.Value >= env.GraceDuRapportDErreurs;
                         // The game is killed at most once. continue then rechecks its state at
                         // once, without sleeping.
-                        if ((ecoule >= env.AttenteAvantDeTerminerLeJeu || degraine) && !echangeur)
+                        if ((ecoule >= env.AttenteAvantDeTerminerLeJeu || graceEcoulee) && !termineParLEchangeur)
                         {
-                            echangeur = true;
+                            termineParLEchangeur = true;
                             TerminerLeJeu(jeu, executable, signalementRepere != null ? "rapport-d-erreurs" : "delai", ecoule);
                             continue;
                         }
@@ -1472,9 +1472,9 @@ namespace SOLVEDEX.MiseAJour.Echange
             /// <summary>Lève le marqueur d'abandon en le renommant.</summary>
             private void LeverLAbandon(string cause)
             {
-                string camp = SolvedexMiseDeCote.Renommer(env.Racine, "Depannage/maj/echange-abandonne.txt",
+                string marqueur = SolvedexMiseDeCote.Renommer(env.Racine, "Depannage/maj/echange-abandonne.txt",
                                                      "echange-abandonne-leve", ".txt", null);
-                if (camp != null) journal.Ecrire("abandon=leve cause=" + cause + " marqueur=" + camp);
+                if (marqueur != null) journal.Ecrire("abandon=leve cause=" + cause + " marqueur=" + marqueur);
             }
 
             /// <summary>L'empreinte du journal, pour que le compte des tentatives parle bien de
