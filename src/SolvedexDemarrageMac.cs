@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 
@@ -24,7 +25,7 @@ namespace SOLVEDEX.MiseAJour
             string retour = mac.DansLeTravail("retour-en-cours.txt");
             if (File.Exists(retour))
             {
-                System.Collections.Generic.Dictionary<string, string> etat = SolvedexCoquilleMac.LireUnEtat(retour, "solvedex-shell-rollback-journal-mac-v1");
+                Dictionary<string, string> etat = SolvedexCoquilleMac.LireUnEtat(retour, "solvedex-shell-rollback-journal-mac-v1");
                 string engagee = null;
                 string origine = null;
                 if (etat != null)

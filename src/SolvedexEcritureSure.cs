@@ -141,8 +141,8 @@ namespace SOLVEDEX.MiseAJour
                 }
                 // An existing target that is a directory or reparse point would be replaced
                 // through the rename, so it is refused.
-                bool piegeDuCoeur = (attributs & (FileAttributes.Directory | FileAttributes.ReparsePoint)) != 0;
-                return piegeDuCoeur ? RefusCible : null;
+                bool dossierOuLien = (attributs & (FileAttributes.Directory | FileAttributes.ReparsePoint)) != 0;
+                return dossierOuLien ? RefusCible : null;
             }
             catch (Exception ex) when (
                 ex is IOException
@@ -175,20 +175,20 @@ namespace SOLVEDEX.MiseAJour
                 flux.Flush(true);
                 Geste(geste, GesteTemporaireEcrit);
 
-                int tentative = 0;
+                int erreur = 0;
                 // At most 20 attempts 25 ms apart, about half a second of waiting; a non-transient
                 // error stops at once.
                 for (int essai = 1; essai <= ReprisesDeLaPose; essai++)
                 {
-                    tentative = SolvedexNatifFichiers.RenommerParLaPoignee(poignee, cible, true);
-                    bool seReparela = tentative != 0 && SolvedexNatifFichiers.EstPassager(tentative);
-                    if (!seReparela || essai == ReprisesDeLaPose)
+                    erreur = SolvedexNatifFichiers.RenommerParLaPoignee(poignee, cible, true);
+                    bool passager = erreur != 0 && SolvedexNatifFichiers.EstPassager(erreur);
+                    if (!passager || essai == ReprisesDeLaPose)
                     {
                         break;
                     }
                     System.Threading.Thread.Sleep(25);
                 }
-                if (tentative != 0)
+                if (erreur != 0)
                 {
                     return RefusPose;
                 }

@@ -70,13 +70,13 @@ namespace SOLVEDEX.MiseAJour
             {
                 return false;
             }
-            string bruitPid = null;
+            string textePid = null;
             foreach (string ligne in lignes)
             {
                 // If a key appears more than once, the last line wins.
                 if (ligne.StartsWith("pid=", StringComparison.Ordinal))
                 {
-                    bruitPid = ligne.Substring(4);
+                    textePid = ligne.Substring(4);
                 }
                 else if (ligne.StartsWith("lstart=", StringComparison.Ordinal))
                 {
@@ -86,7 +86,7 @@ namespace SOLVEDEX.MiseAJour
             int valeur;
             // NumberStyles.None rejects sign and spaces, and zero is refused, so only a real
             // positive pid passes.
-            if (int.TryParse(bruitPid, NumberStyles.None, CultureInfo.InvariantCulture, out valeur) && valeur > 0)
+            if (int.TryParse(textePid, NumberStyles.None, CultureInfo.InvariantCulture, out valeur) && valeur > 0)
             {
                 pid = valeur;
                 // An lstart made only of blanks normalizes to empty and fails the check.

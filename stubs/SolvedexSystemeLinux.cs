@@ -55,7 +55,7 @@ namespace SOLVEDEX.MiseAJour
                 // Le nom du programme, entre parenthèses, peut contenir des blancs : on compte après la dernière.
                 string[] champs = stat.Substring(stat.LastIndexOf(')') + 2).Split(' ');
                 long tops = long.Parse(champs[22 - 3], NumberStyles.None, CultureInfo.InvariantCulture);
-                return demarrage < 0 ? (DateTime?)null : DateTimeOffset.FromUnixTimeSeconds(demarrage + tops / TopsParSeconde).LocalDateTime;
+                return demarrage < 0 ? null : DateTimeOffset.FromUnixTimeSeconds(demarrage + tops / TopsParSeconde).LocalDateTime;
             }
             catch (Exception e) when (e is IOException || e is UnauthorizedAccessException || e is FormatException
                                       || e is OverflowException || e is ArgumentException || e is IndexOutOfRangeException)
